@@ -127,6 +127,8 @@ namespace x12d_d88
                         NewSector.m_Surface = file[track_offset + ReadSensity + 1];
                         NewSector.m_Sector = file[track_offset + ReadSensity + 2];
                         NewSector.m_Length = file[track_offset + ReadSensity + 3];
+                        NewSector.m_SectorNum = sector;
+                        NewSector.m_Status = file[track_offset + ReadSensity + 8];
 
                         // セクタ長
                         int SectorSize = file[track_offset + ReadSensity + 14] |

@@ -114,4 +114,23 @@ public class ConverterTests : IDisposable
         Assert.Contains("入力ファイルサイズが320KBではありません。", output);
         Assert.False(File.Exists(Path.Combine(m_Dir, "b.d88")));
     }
+
+    [Fact]
+    public void ReadFileThenWriteFileGivesBackTheSameBytes()
+    {
+        MakeInput("in.2D");
+        string path = Path.Combine(m_Dir, "disk.d88");
+        Run(Path.Combine(m_Dir, "in.2D"), path);
+        byte[] original = File.ReadAllBytes(path);
+        original[0x2B0 + 18 * 272 + 8] = 0xA0;
+        File.WriteAllBytes(path, original);
+
+        D88File d = new D88File();
+        d.ReadFile(path);
+        Assert.Equal(0x00, d.DiskType);
+        Assert.Equal(16, d.GetTrack(0).SectorNum);
+        Assert.Null(d.GetTrack(80));
+        d.WriteFile(Path.Combine(m_Dir, "copy.d88"), d.DiskType, "disk");
+        Assert.Equal(original, File.ReadAllBytes(Path.Combine(m_Dir, "copy.d88")));
+    }
 }
