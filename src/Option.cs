@@ -28,18 +28,18 @@ namespace x12d_d88
                 }
                 else
                 {
-                    if (string.Equals(args[i], "-l"))
+                    // A trailing -l or -tr with no value is skipped, and a non-numeric -tr counts
+                    // as 0, the default.
+                    if (string.Equals(args[i], "-l") && i + 1 < args.Length)
                     {
-                        // A trailing -l or -tr with no value throws IndexOutOfRangeException, and
-                        // a non-numeric -tr throws FormatException; Main catches neither.
                         mBootName = args[i + 1];
                         i++;
                     }
                     else
                     {
-                        if (string.Equals(args[i], "-tr"))
+                        if (string.Equals(args[i], "-tr") && i + 1 < args.Length)
                         {
-                            mTrackNum = int.Parse(args[i+1]);
+                            int.TryParse(args[i+1], out mTrackNum);
                             i++;
                         }
                     }
