@@ -128,6 +128,8 @@ namespace x12d_d88
                         NewSector.m_Sector = file[track_offset + ReadSensity + 2];
                         NewSector.m_Length = file[track_offset + ReadSensity + 3];
                         NewSector.m_SectorNum = sector;
+                        NewSector.m_Density = file[track_offset + ReadSensity + 6];
+                        NewSector.m_Deleted = file[track_offset + ReadSensity + 7];
                         NewSector.m_Status = file[track_offset + ReadSensity + 8];
 
                         // セクタ長
@@ -203,6 +205,8 @@ namespace x12d_d88
                 public byte m_Surface;
                 public byte m_Sector;
                 public byte m_Length;       
+                public byte m_Density;
+                public byte m_Deleted;
                 public byte m_Status;
                 public byte[] m_Data;
 
@@ -223,8 +227,8 @@ namespace x12d_d88
                     w.Write(d);
                     w.Write(e);
 
-                    w.Write((byte)0);
-                    w.Write((byte)0);
+                    w.Write(m_Density);
+                    w.Write(m_Deleted);
 
                     w.Write(m_Status); //  エラーコード
                     // Header bytes 9-13 are left zero, so every sector header stays exactly 16

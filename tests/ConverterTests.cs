@@ -122,6 +122,8 @@ public class ConverterTests : IDisposable
         string path = Path.Combine(m_Dir, "disk.d88");
         Run(Path.Combine(m_Dir, "in.2D"), path);
         byte[] original = File.ReadAllBytes(path);
+        original[0x2B0 + 18 * 272 + 6] = 0x40;
+        original[0x2B0 + 18 * 272 + 7] = 0x10;
         original[0x2B0 + 18 * 272 + 8] = 0xA0;
         File.WriteAllBytes(path, original);
 
