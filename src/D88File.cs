@@ -291,7 +291,8 @@ namespace x12d_d88
             int offset = 0;
             // With 16 sectors of 256 bytes a track uses 4096 bytes, so 80 tracks use the whole
             // 320KB; 26-sector tracks of 6656 bytes overrun after 49 tracks, where indexing into
-            // the image throws IndexOutOfRangeException.
+            // the image throws IndexOutOfRangeException, which Main catches before any output is
+            // written.
             for (int track = 0; track < track_num; track++)
             {
                 D88Track NewTrack = new D88Track();

@@ -62,6 +62,10 @@ namespace x12d_d88
             {
                 Console.WriteLine("  " + e.Message);
             }
+            catch (IndexOutOfRangeException e)
+            {
+                Console.WriteLine("  " + e.Message);
+            }
         }
     }
 }

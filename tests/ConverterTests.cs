@@ -113,6 +113,10 @@ public class ConverterTests : IDisposable
         output = Run(Path.Combine(m_Dir, "short.2D"), Path.Combine(m_Dir, "b.d88"));
         Assert.Contains("入力ファイルサイズが320KBではありません。", output);
         Assert.False(File.Exists(Path.Combine(m_Dir, "b.d88")));
+
+        MakeInput("in.2D");
+        Run(Path.Combine(m_Dir, "in.2D"), Path.Combine(m_Dir, "c.d88"), "-tr", "81");
+        Assert.False(File.Exists(Path.Combine(m_Dir, "c.d88")));
     }
 
     [Fact]
