@@ -109,7 +109,7 @@ namespace x12d_d88
             public void ReadTrack(byte[] file, int track_offset)
             {
                 int sector;
-                int ReadSensity = 0;
+                int ReadOffset = 0;
 
                 // トラックのヘッダ情報
                 sector = file[track_offset + 4];
@@ -121,29 +121,29 @@ namespace x12d_d88
                     for (int j = 0; j < sector; j++)
                     {
                         D88Sector NewSector = new D88Sector();
-                        // ReadSensity is the running position within the track: each sector
+                        // ReadOffset is the running position within the track: each sector
                         // advances it by 16 header bytes plus its length.
-                        NewSector.m_Cylinder = file[track_offset + ReadSensity];
-                        NewSector.m_Surface = file[track_offset + ReadSensity + 1];
-                        NewSector.m_Sector = file[track_offset + ReadSensity + 2];
-                        NewSector.m_Length = file[track_offset + ReadSensity + 3];
+                        NewSector.m_Cylinder = file[track_offset + ReadOffset];
+                        NewSector.m_Surface = file[track_offset + ReadOffset + 1];
+                        NewSector.m_Sector = file[track_offset + ReadOffset + 2];
+                        NewSector.m_Length = file[track_offset + ReadOffset + 3];
                         NewSector.m_SectorNum = sector;
-                        NewSector.m_Density = file[track_offset + ReadSensity + 6];
-                        NewSector.m_Deleted = file[track_offset + ReadSensity + 7];
-                        NewSector.m_Status = file[track_offset + ReadSensity + 8];
+                        NewSector.m_Density = file[track_offset + ReadOffset + 6];
+                        NewSector.m_Deleted = file[track_offset + ReadOffset + 7];
+                        NewSector.m_Status = file[track_offset + ReadOffset + 8];
 
                         // セクタ長
-                        int SectorSize = file[track_offset + ReadSensity + 14] |
-                            (file[track_offset + ReadSensity + 15] << 8);
+                        int SectorSize = file[track_offset + ReadOffset + 14] |
+                            (file[track_offset + ReadOffset + 15] << 8);
 
                         NewSector.m_SectorLength = SectorSize;
                         NewSector.m_Data = new byte[SectorSize];
                         for (int k = 0; k < SectorSize; k++)
                         {
-                            NewSector.m_Data[k] = file[track_offset + ReadSensity + 16 + k];
+                            NewSector.m_Data[k] = file[track_offset + ReadOffset + 16 + k];
                         }
-                        ReadSensity += 16;
-                        ReadSensity += SectorSize;
+                        ReadOffset += 16;
+                        ReadOffset += SectorSize;
                         m_SectorList.Add(NewSector);
 
                         m_Size += 16; //  HEADER_SIZE
@@ -359,9 +359,9 @@ namespace x12d_d88
                     DiskNameChar[i] = 0;
                 }
                 // サイズ合わせ
-                byte[] char0 = System.Text.Encoding.ASCII.GetBytes(DiscName);
+                byte[] DiscNameBytes = System.Text.Encoding.ASCII.GetBytes(DiscName);
 
-                int c = char0.GetLength(0);
+                int c = DiscNameBytes.GetLength(0);
                 // The name is cut to 16 bytes so the 17th byte stays zero as a terminator.
                 if (c > 16)
                 {
@@ -369,7 +369,7 @@ namespace x12d_d88
                 }
                 for (int i = 0; i < c; i++)
                 {
-                    DiskNameChar[i] = char0[i];
+                    DiskNameChar[i] = DiscNameBytes[i];
                 }
 
                 // 残りのヘッダー

@@ -30,14 +30,14 @@ namespace x12d_d88
             opt.Parse(args);
 
             // オプション情報を取得
-            bool special_2hd = opt.Is2HD();     //  2HDを指定したか
+            bool specified_2hd = opt.Is2HD();     //  2HDを指定したか
 
             // 2HD tracks hold 26 sectors and 2D tracks hold 16, all 256 bytes each.
-            int sector_num = special_2hd ? 26 : 16;       // 出力セクタ数
+            int sector_num = specified_2hd ? 26 : 16;       // 出力セクタ数
             int track_num = opt.TrackNum();             // 出力トラック数
 
             // オプション情報を表示
-            Console.WriteLine("  出力形式: {0}", special_2hd ? "2HD" : "2D");
+            Console.WriteLine("  出力形式: {0}", specified_2hd ? "2HD" : "2D");
             Console.WriteLine("  出力トラック数: {0}", track_num);
             Console.WriteLine("  出力セクタ数: {0}", sector_num);
 
@@ -51,7 +51,7 @@ namespace x12d_d88
                     bootname = opt.mBootName;
                 }
                 Console.WriteLine("  Bootname: {0}", bootname);
-                d88.WriteFile(args[1], special_2hd ? D88File.eD88_DISKTYPE_2HD : D88File.eD88_DISKTYPE_2D, bootname);
+                d88.WriteFile(args[1], specified_2hd ? D88File.eD88_DISKTYPE_2HD : D88File.eD88_DISKTYPE_2D, bootname);
                 Console.WriteLine("  終了しました。");
             }
             catch (FileNotFoundException e)
