@@ -156,8 +156,7 @@ namespace x12d_d88
             /// </summary>
             public int CalcSectorLength(int n)
             {
-                int p = n;
-                switch (p)
+                switch (n)
                 {
                     case 0: return 128;
                     case 1: return 256;
@@ -170,8 +169,7 @@ namespace x12d_d88
             //  フォーマット後に期待される書き込みサイズ
             public static int CalcFormatLength(int n)
             {
-                int p = n;
-                switch (p)
+                switch (n)
                 {
                     case 0: return 129;
                     case 1: return 130;
@@ -184,8 +182,7 @@ namespace x12d_d88
             //  GAP3
             public static int CalcGap3Length(int n)
             {
-                int p = n;
-                switch (p)
+                switch (n)
                 {
                     case 0: return 54;
                     case 1: return 54;  // 2D
@@ -271,7 +268,7 @@ namespace x12d_d88
             // The total starts at the header-plus-table size, so after loading it equals the full
             // file size written into the header.
             m_TotalSize = TRACK_OFFSET;
-            m_DiskType = 0; // 2D
+            m_DiskType = eD88_DISKTYPE_2D;
 
         }
 
